@@ -1,0 +1,420 @@
+using System;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Mail;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading;
+using Bitmap = System.Drawing.Bitmap;
+using BitmapData = System.Drawing.Imaging.BitmapData;
+using Color = System.Drawing.Color;
+using ColorTranslator = System.Drawing.ColorTranslator;
+using Encoder = System.Drawing.Imaging.Encoder;
+using EncoderParameter = System.Drawing.Imaging.EncoderParameter;
+using EncoderParameters = System.Drawing.Imaging.EncoderParameters;
+using Font = System.Drawing.Font;
+using FontStyle = System.Drawing.FontStyle;
+using Icon = System.Drawing.Icon;
+using ImageCodecInfo = System.Drawing.Imaging.ImageCodecInfo;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using Point = System.Drawing.Point;
+using Rectangle = System.Drawing.Rectangle;
+using Size = System.Drawing.Size;
+using SystemColors = System.Drawing.SystemColors;
+using Application = System.Windows.Forms.Application;
+using Button = System.Windows.Forms.Button;
+using Control = System.Windows.Forms.Control;
+using DockStyle = System.Windows.Forms.DockStyle;
+using FormBorderStyle = System.Windows.Forms.FormBorderStyle;
+using FormWindowState = System.Windows.Forms.FormWindowState;
+using KeysConverter = System.Windows.Forms.KeysConverter;
+using Label = System.Windows.Forms.Label;
+using Keys = System.Windows.Forms.Keys;
+using Message = System.Windows.Forms.Message;
+using MouseButtons = System.Windows.Forms.MouseButtons;
+using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
+using PreviewKeyDownEventArgs = System.Windows.Forms.PreviewKeyDownEventArgs;
+using DateTimePicker = System.Windows.Forms.DateTimePicker;
+using PaintEventArgs = System.Windows.Forms.PaintEventArgs;
+using Padding = System.Windows.Forms.Padding;
+using Timer = System.Windows.Forms.Timer;
+
+namespace DalbeRo
+{
+    internal static class Program
+    {
+        private const int PreferredPort = 8777;
+
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var baseDir = AppContext.BaseDirectory;
+            var appRoot = Path.Combine(baseDir, "app");
+            AppUpdater.TryApplyUpdates(baseDir, appRoot);
+
+            if (!Directory.Exists(appRoot) || !File.Exists(Path.Combine(appRoot, "billing-software.html")))
+            {
+                MessageBox.Show(
+                    "App files missing. Please keep the 'app' folder next to Jaldetec BillSoft.exe.",
+                    "Jaldetec BillSoft",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                return;
+            }
+
+            using var lifetime = new CancellationTokenSource();
+            var port = FindAvailablePort(PreferredPort, 8817);
+            var server = new StaticFileServer(appRoot, port);
+            var serverTask = server.RunAsync(lifetime.Token);
+            var bridgeServer = EmailBridgeServer.TryCreate(appRoot);
+            var bridgeTask = bridgeServer?.RunAsync(lifetime.Token);
+            var url = $"http://127.0.0.1:{port}/billing-software.html";
+            JaldetecBrowserForm? mainWindow = null;
+
+            void showMainWindow()
+            {
+                if (mainWindow == null || mainWindow.IsDisposed)
+                {
+                    mainWindow = new JaldetecBrowserForm(url);
+                    mainWindow.Show();
+                    return;
+                }
+
+                if (mainWindow.WindowState == FormWindowState.Minimized)
+                {
+                    mainWindow.WindowState = FormWindowState.Normal;
+                }
+
+                mainWindow.Show();
+                mainWindow.Activate();
+            }
+
+            showMainWindow();
+
+            try
+            {
+                using var tray = new TrayAppContext(url, showMainWindow);
+                Application.Run(tray);
+            }
+            finally
+            {
+                lifetime.Cancel();
+                server.Stop();
+                bridgeServer?.Stop();
+                try { serverTask.Wait(TimeSpan.FromSeconds(2)); } catch { }
+                if (bridgeTask != null)
+                {
+                    try { bridgeTask.Wait(TimeSpan.FromSeconds(2)); } catch { }
+                }
+            }
+        }
+
+        private static int FindAvailablePort(int start, int end)
+        {
+            for (var port = start; port <= end; port++)
+            {
+                TcpListener? listener = null;
+                try
+                {
+                    listener = new TcpListener(IPAddress.Loopback, port);
+                    listener.Start();
+                    return port;
+                }
+                catch
+                {
+                    // Port is taken; try another.
+                }
+                finally
+                {
+                    listener?.Stop();
+                }
+            }
+
+            return PreferredPort;
+        }
+    }
+
+    internal static class AppUpdater
+    {
+        private const string UpdateFileName = "app-update.zip";
+        private const string VersionFileName = "app-version.json";
+        private const string ConfigFileName = "update-config.json";
+
+        public static void TryApplyUpdates(string baseDir, string appRoot)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(baseDir, "updates"));
+                TryApplyLocalPackage(baseDir, appRoot);
+                TryApplyOnlinePackage(baseDir, appRoot);
+            }
+            catch (Exception ex)
+            {
+                Log(baseDir, "Update check failed: " + ex.Message);
+            }
+        }
+
+        private static void TryApplyLocalPackage(string baseDir, string appRoot)
+        {
+            var localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldetecBillSoft", "Updates");
+            var candidates = new[]
+            {
+                Path.Combine(baseDir, "updates", UpdateFileName),
+                Path.Combine(localAppData, UpdateFileName)
+            };
+
+            foreach (var candidate in candidates)
+            {
+                if (File.Exists(candidate))
+                {
+                    ApplyZipPackage(candidate, baseDir, appRoot, true);
+                    return;
+                }
+            }
+        }
+
+        private static void TryApplyOnlinePackage(string baseDir, string appRoot)
+        {
+            var configPath = File.Exists(Path.Combine(appRoot, ConfigFileName))
+                ? Path.Combine(appRoot, ConfigFileName)
+                : File.Exists(Path.Combine(baseDir, ConfigFileName))
+                    ? Path.Combine(baseDir, ConfigFileName)
+                    : null;
+            if (configPath == null)
+            {
+                return;
+            }
+
+            using var config = JsonDocument.Parse(File.ReadAllText(configPath));
+            var root = config.RootElement;
+            if (!root.TryGetProperty("enabled", out var enabledValue) || !enabledValue.GetBoolean())
+            {
+                return;
+            }
+
+            var manifestUrl = root.TryGetProperty("manifestUrl", out var manifestValue) ? manifestValue.GetString() : null;
+            if (string.IsNullOrWhiteSpace(manifestUrl))
+            {
+                return;
+            }
+
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            using var manifestDoc = JsonDocument.Parse(http.GetStringAsync(manifestUrl).GetAwaiter().GetResult());
+            var manifest = manifestDoc.RootElement;
+            var remoteVersion = manifest.TryGetProperty("version", out var remoteVersionValue) ? remoteVersionValue.GetString() : null;
+            var installedVersion = ReadInstalledVersion(appRoot);
+            if (!IsNewerVersion(remoteVersion, installedVersion))
+            {
+                return;
+            }
+
+            var packageUrl = manifest.TryGetProperty("url", out var packageUrlValue) ? packageUrlValue.GetString() : null;
+            if (string.IsNullOrWhiteSpace(packageUrl))
+            {
+                return;
+            }
+
+            var bytes = http.GetByteArrayAsync(packageUrl).GetAwaiter().GetResult();
+            var expectedSha = manifest.TryGetProperty("sha256", out var shaValue) ? shaValue.GetString() : null;
+            if (!string.IsNullOrWhiteSpace(expectedSha) && !MatchesSha256(bytes, expectedSha))
+            {
+                Log(baseDir, "Downloaded update rejected: SHA256 mismatch.");
+                return;
+            }
+
+            var tempFile = Path.Combine(Path.GetTempPath(), "JaldetecBillSoft-" + Guid.NewGuid().ToString("N") + ".zip");
+            File.WriteAllBytes(tempFile, bytes);
+            try
+            {
+                ApplyZipPackage(tempFile, baseDir, appRoot, false);
+            }
+            finally
+            {
+                TryDelete(tempFile);
+            }
+        }
+
+        public static void ApplyZipPackage(string packagePath, string baseDir, string appRoot, bool moveAfterApply)
+        {
+            var extractDir = Path.Combine(Path.GetTempPath(), "JaldetecBillSoftUpdate-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(extractDir);
+            try
+            {
+                ZipFile.ExtractToDirectory(packagePath, extractDir, true);
+                var source = FindAppSourceDirectory(extractDir);
+                Directory.CreateDirectory(appRoot);
+                CopyDirectory(source, appRoot);
+                if (!File.Exists(Path.Combine(appRoot, VersionFileName)))
+                {
+                    var fallbackVersion = JsonSerializer.Serialize(new
+                    {
+                        version = DateTime.UtcNow.ToString("yyyy.MM.dd.HHmm"),
+                        updatedAt = DateTime.UtcNow.ToString("O")
+                    }, new JsonSerializerOptions { WriteIndented = true });
+                    File.WriteAllText(Path.Combine(appRoot, VersionFileName), fallbackVersion, Encoding.UTF8);
+                }
+                Log(baseDir, "Applied update package: " + packagePath);
+                if (moveAfterApply)
+                {
+                    var archived = Path.Combine(Path.GetDirectoryName(packagePath) ?? baseDir, "applied");
+                    Directory.CreateDirectory(archived);
+                    var target = Path.Combine(archived, Path.GetFileNameWithoutExtension(packagePath) + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip");
+                    TryMove(packagePath, target);
+                }
+            }
+            finally
+            {
+                TryDeleteDirectory(extractDir);
+            }
+        }
+
+        private static string FindAppSourceDirectory(string extractedRoot)
+        {
+            var directApp = Path.Combine(extractedRoot, "app");
+            if (File.Exists(Path.Combine(directApp, "billing-software.html")))
+            {
+                return directApp;
+            }
+            if (File.Exists(Path.Combine(extractedRoot, "billing-software.html")))
+            {
+                return extractedRoot;
+            }
+            foreach (var directory in Directory.EnumerateDirectories(extractedRoot))
+            {
+                if (File.Exists(Path.Combine(directory, "billing-software.html")))
+                {
+                    return directory;
+                }
+            }
+            throw new InvalidDataException("Update package must contain billing-software.html directly or inside an app folder.");
+        }
+
+        private static void CopyDirectory(string sourceDir, string destinationDir)
+        {
+            foreach (var directory in Directory.EnumerateDirectories(sourceDir, "*", SearchOption.AllDirectories))
+            {
+                var relative = Path.GetRelativePath(sourceDir, directory);
+                Directory.CreateDirectory(Path.Combine(destinationDir, relative));
+            }
+
+            foreach (var file in Directory.EnumerateFiles(sourceDir, "*", SearchOption.AllDirectories))
+            {
+                var relative = Path.GetRelativePath(sourceDir, file);
+                var destination = Path.Combine(destinationDir, relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                File.Copy(file, destination, true);
+            }
+        }
+
+        private static string ReadInstalledVersion(string appRoot)
+        {
+            var versionPath = Path.Combine(appRoot, VersionFileName);
+            if (!File.Exists(versionPath))
+            {
+                return "0";
+            }
+            try
+            {
+                using var doc = JsonDocument.Parse(File.ReadAllText(versionPath));
+                if (doc.RootElement.TryGetProperty("version", out var version))
+                {
+                    return version.GetString() ?? "0";
+                }
+            }
+            catch
+            {
+                return "0";
+            }
+            return "0";
+        }
+
+        private static bool IsNewerVersion(string? candidate, string installed)
+        {
+            if (string.IsNullOrWhiteSpace(candidate))
+            {
+                return false;
+            }
+            if (Version.TryParse(candidate, out var candidateVersion) && Version.TryParse(installed, out var installedVersion))
+            {
+                return candidateVersion > installedVersion;
+            }
+            return string.Compare(candidate, installed, StringComparison.OrdinalIgnoreCase) > 0;
+        }
+
+        private static bool MatchesSha256(byte[] bytes, string expected)
+        {
+            var actual = Convert.ToHexString(SHA256.HashData(bytes));
+            return string.Equals(actual, expected.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static void TryMove(string source, string destination)
+        {
+            try
+            {
+                if (File.Exists(destination))
+                {
+                    File.Delete(destination);
+                }
+                File.Move(source, destination);
+            }
+            catch
+            {
+                TryDelete(source);
+            }
+        }
+
+        private static void TryDelete(string path)
+        {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+            catch
+            {
+                // ignore
+            }
+        }
+
+        private static void TryDeleteDirectory(string path)
+        {
+            try
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+            }
+            catch
+            {
+                // ignore
+            }
+        }
+
+        private static void Log(string baseDir, string message)
+        {
+            try
+            {
+                var logPath = Path.Combine(baseDir, "update-log.txt");
+                File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + message + Environment.NewLine, Encoding.UTF8);
+            }
+            catch
+            {
+                // ignore
+            }
+        }
+    }
+}
