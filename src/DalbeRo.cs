@@ -251,7 +251,7 @@ namespace DalbeRo
             Directory.CreateDirectory(extractDir);
             try
             {
-                ZipFile.ExtractToDirectory(packagePath, extractDir, true);
+                ZipFile.ExtractToDirectory(packagePath, extractDir);
                 var source = FindAppSourceDirectory(extractDir);
                 Directory.CreateDirectory(appRoot);
                 CopyDirectory(source, appRoot);
@@ -415,6 +415,255 @@ namespace DalbeRo
             {
                 // ignore
             }
+        }
+    }
+
+    internal abstract class LoopbackHttpServer
+    {
+        private readonly HttpListener listener = new HttpListener();
+
+        protected LoopbackHttpServer(int port)
+        {
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        }
+
+        public async System.Threading.Tasks.Task RunAsync(CancellationToken cancellationToken)
+        {
+            listener.Start();
+            using var registration = cancellationToken.Register(Stop);
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await listener.GetContextAsync();
+                }
+                catch when (!listener.IsListening)
+                {
+                    return;
+                }
+
+                try
+                {
+                    Handle(context);
+                }
+                catch
+                {
+                    context.Response.Abort();
+                }
+            }
+        }
+
+        public void Stop()
+        {
+            if (listener.IsListening)
+            {
+                listener.Stop();
+            }
+        }
+
+        protected abstract void Handle(HttpListenerContext context);
+
+        protected static void Respond(HttpListenerContext context, int statusCode, string contentType, byte[] body)
+        {
+            context.Response.StatusCode = statusCode;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }
+    }
+
+    internal sealed class StaticFileServer : LoopbackHttpServer
+    {
+        private readonly string root;
+
+        public StaticFileServer(string root, int port) : base(port)
+        {
+            this.root = Path.GetFullPath(root);
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            var path = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/')));
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
+            {
+                Respond(context, 404, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Not found"));
+                return;
+            }
+
+            Respond(context, 200, ContentType(path), File.ReadAllBytes(path));
+        }
+
+        private static string ContentType(string path) => Path.GetExtension(path).ToLowerInvariant() switch
+        {
+            ".html" or ".htm" => "text/html; charset=utf-8",
+            ".css" => "text/css; charset=utf-8",
+            ".js" => "text/javascript; charset=utf-8",
+            ".json" => "application/json; charset=utf-8",
+            ".png" => "image/png",
+            ".jpg" or ".jpeg" => "image/jpeg",
+            ".gif" => "image/gif",
+            ".svg" => "image/svg+xml",
+            ".ico" => "image/x-icon",
+            ".woff" => "font/woff",
+            ".woff2" => "font/woff2",
+            ".ttf" => "font/ttf",
+            ".zip" => "application/zip",
+            _ => "application/octet-stream"
+        };
+    }
+
+    internal sealed class EmailBridgeServer : LoopbackHttpServer
+    {
+        private const string SettingsFileName = "email-bridge.json";
+        private readonly SmtpClient smtp;
+        private readonly MailAddress from;
+
+        private EmailBridgeServer(JsonElement settings) : base(settings.GetProperty("port").GetInt32())
+        {
+            smtp = new SmtpClient(settings.GetProperty("smtpHost").GetString(), settings.GetProperty("smtpPort").GetInt32())
+            {
+                EnableSsl = settings.GetProperty("enableSsl").GetBoolean()
+            };
+            var username = settings.GetProperty("username").GetString();
+            if (!string.IsNullOrEmpty(username))
+            {
+                smtp.Credentials = new NetworkCredential(username, settings.GetProperty("password").GetString());
+            }
+            from = new MailAddress(settings.GetProperty("from").GetString());
+        }
+
+        public static EmailBridgeServer? TryCreate(string appRoot)
+        {
+            try
+            {
+                using var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(appRoot, SettingsFileName)));
+                var root = settings.RootElement;
+                return root.TryGetProperty("enabled", out var enabledValue) && enabledValue.GetBoolean()
+                    ? new EmailBridgeServer(root)
+                    : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+            if (context.Request.HttpMethod == "OPTIONS")
+            {
+                context.Response.AddHeader("Access-Control-Allow-Methods", "POST, OPTIONS");
+                context.Response.AddHeader("Access-Control-Allow-Headers", "Content-Type");
+                Respond(context, 204, "text/plain", new byte[0]);
+                return;
+            }
+
+            MailMessage message;
+            try
+            {
+                message = CreateMessage(context.Request.InputStream);
+            }
+            catch (Exception ex)
+            {
+                RespondJson(context, 400, ex.Message);
+                return;
+            }
+
+            using (message)
+            {
+                try
+                {
+                    smtp.Send(message);
+                }
+                catch (Exception ex)
+                {
+                    RespondJson(context, 502, ex.Message);
+                    return;
+                }
+            }
+            RespondJson(context, 200, null);
+        }
+
+        private MailMessage CreateMessage(Stream body)
+        {
+            using var request = JsonDocument.Parse(body);
+            var root = request.RootElement;
+            var message = new MailMessage
+            {
+                From = from,
+                Subject = root.TryGetProperty("subject", out var subjectValue) ? subjectValue.GetString() : null,
+                Body = root.TryGetProperty("body", out var bodyValue) ? bodyValue.GetString() : null,
+                IsBodyHtml = root.TryGetProperty("isHtml", out var isHtmlValue) && isHtmlValue.GetBoolean()
+            };
+            message.To.Add(root.GetProperty("to").GetString());
+            if (root.TryGetProperty("attachments", out var attachments))
+            {
+                foreach (var attachment in attachments.EnumerateArray())
+                {
+                    var content = Convert.FromBase64String(attachment.GetProperty("contentBase64").GetString()!);
+                    message.Attachments.Add(new Attachment(new MemoryStream(content), attachment.GetProperty("fileName").GetString()));
+                }
+            }
+            return message;
+        }
+
+        private static void RespondJson(HttpListenerContext context, int statusCode, string? error)
+        {
+            var json = error == null ? "{\"ok\":true}" : JsonSerializer.Serialize(new { ok = false, error });
+            Respond(context, statusCode, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json));
+        }
+    }
+
+    internal sealed class JaldetecBrowserForm : Form
+    {
+        public JaldetecBrowserForm(string url)
+        {
+            Text = "Jaldetec BillSoft";
+            ClientSize = new Size(1280, 800);
+            var browser = new WebView2 { Dock = DockStyle.Fill };
+            browser.CoreWebView2InitializationCompleted += (sender, e) =>
+            {
+                if (!e.IsSuccess)
+                {
+                    MessageBox.Show("The page cannot be shown: " + e.InitializationException?.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            };
+            browser.Source = new Uri(url);
+            Controls.Add(browser);
+        }
+    }
+
+    internal sealed class TrayAppContext : ApplicationContext
+    {
+        private readonly NotifyIcon trayIcon;
+
+        public TrayAppContext(string url, Action showMainWindow)
+        {
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("Open", null, (sender, e) => showMainWindow());
+            menu.Items.Add("Open in browser", null, (sender, e) => System.Diagnostics.Process.Start(url));
+            menu.Items.Add("Exit", null, (sender, e) => ExitThread());
+            trayIcon = new NotifyIcon
+            {
+                Icon = SystemIcons.Application,
+                Text = "Jaldetec BillSoft",
+                ContextMenuStrip = menu,
+                Visible = true
+            };
+            trayIcon.DoubleClick += (sender, e) => showMainWindow();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                trayIcon.Visible = false;
+                trayIcon.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }
