@@ -18,7 +18,7 @@ namespace Microsoft.Web.WebView2.Core
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    public class WebView2 : Control
+    public class WebView2 : Panel
     {
         private readonly TextBox document = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
         private Uri? source;
