@@ -580,7 +580,7 @@ namespace DalbeRo
                 }
                 catch (Exception ex)
                 {
-                    RespondJson(context, 502, ex.Message);
+                    RespondJson(context, 502, ex.GetBaseException().Message);
                     return;
                 }
             }
