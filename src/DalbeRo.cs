@@ -661,6 +661,7 @@ namespace DalbeRo
             if (disposing)
             {
                 trayIcon.Visible = false;
+                trayIcon.ContextMenuStrip.Dispose();
                 trayIcon.Dispose();
             }
             base.Dispose(disposing);
