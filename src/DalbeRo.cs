@@ -227,9 +227,9 @@ namespace DalbeRo
 
             var bytes = http.GetByteArrayAsync(packageUrl).GetAwaiter().GetResult();
             var expectedSha = manifest.TryGetProperty("sha256", out var shaValue) ? shaValue.GetString() : null;
-            if (!string.IsNullOrWhiteSpace(expectedSha) && !MatchesSha256(bytes, expectedSha))
+            if (string.IsNullOrWhiteSpace(expectedSha) || !MatchesSha256(bytes, expectedSha))
             {
-                Log(baseDir, "Downloaded update rejected: SHA256 mismatch.");
+                Log(baseDir, "Downloaded update rejected: SHA256 mismatch (or none in the manifest).");
                 return;
             }
 

@@ -94,9 +94,13 @@ namespace Tests
         [Fact]
         public void OnlineUpdateWithAnotherSha256IsRejectedAndLogged()
         {
-            var baseDir = ApplyOnlineUpdate(sha256 => new string('0', sha256.Length));
-            Assert.Equal("old page", File.ReadAllText(Path.Combine(baseDir, "app", "billing-software.html")));
-            Assert.Contains("SHA256 mismatch", File.ReadAllText(Path.Combine(baseDir, "update-log.txt")));
+            var withAnotherSha256 = ApplyOnlineUpdate(sha256 => new string('0', sha256.Length));
+            var withoutSha256 = ApplyOnlineUpdate(sha256 => null);
+            foreach (var baseDir in new[] { withAnotherSha256, withoutSha256 })
+            {
+                Assert.Equal("old page", File.ReadAllText(Path.Combine(baseDir, "app", "billing-software.html")));
+                Assert.Contains("SHA256 mismatch", File.ReadAllText(Path.Combine(baseDir, "update-log.txt")));
+            }
         }
 
         [Fact]
@@ -169,7 +173,7 @@ namespace Tests
             $"{{\"enabled\":{enabled.ToString().ToLowerInvariant()},\"port\":{port},\"smtpHost\":\"127.0.0.1\",\"smtpPort\":{smtpPort}," +
             "\"enableSsl\":false,\"username\":\"\",\"password\":\"\",\"from\":\"billing@example.com\"}";
 
-        private static string ApplyOnlineUpdate(Func<string, string> manifestSha256)
+        private static string ApplyOnlineUpdate(Func<string, string?> manifestSha256)
         {
             var baseDir = TempDir();
             Directory.CreateDirectory(Path.Combine(baseDir, "app"));
@@ -180,7 +184,8 @@ namespace Tests
             var port = FreePort();
             var sha256 = BitConverter.ToString(SHA256.Create().ComputeHash(package)).Replace("-", "");
             File.WriteAllText(Path.Combine(served, "manifest.json"),
-                $"{{\"version\":\"2.0\",\"url\":\"http://127.0.0.1:{port}/update.zip\",\"sha256\":\"{manifestSha256(sha256)}\"}}");
+                $"{{\"version\":\"2.0\",\"url\":\"http://127.0.0.1:{port}/update.zip\"" +
+                (manifestSha256(sha256) is string given ? $",\"sha256\":\"{given}\"}}" : "}"));
             File.WriteAllText(Path.Combine(baseDir, "update-config.json"),
                 $"{{\"enabled\":true,\"manifestUrl\":\"http://127.0.0.1:{port}/manifest.json\"}}");
             var server = new StaticFileServer(served, port);
